@@ -380,7 +380,7 @@ namespace ThulaMod
                 Util.PlaySound("Play_merc_m1_hard_swing", gameObject);
                 Sfx(last ? "sfx_whirl_end" : "sfx_whirl", 0.85f);
                 if (last) Vo("vo_whirl_end");
-                if (last) Shake(characterBody.corePosition, 1.5f, 0.3f);
+                if (last) Shake(characterBody.corePosition, 1.5f, 0.3f, Radius);
             }
             // The duration ignores attack speed.
             if (isAuthority && fixedAge >= Dur) outer.SetNextStateToMain();
