@@ -4,6 +4,7 @@ using System.Linq;
 using RoR2;
 using ThulaMod;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 
 new GameObject("BepInEx_Manager").AddComponent<ThulaPlugin>();
 RoR2Application.Load();
@@ -14,3 +15,19 @@ Console.WriteLine($"Survivor {Language.GetString(survivor.displayNameToken)}, bo
 Console.WriteLine($"  passive: {Language.GetString(skills.passiveSkill.skillNameToken)}");
 foreach (var slot in new[] { skills.primary, skills.secondary, skills.utility, skills.special })
     Console.WriteLine($"  skill: {Language.GetString(slot.skillFamily.variants[0].skillDef.skillNameToken)}");
+
+// In play: Thula as the local player, a commando of the monster team 5 m in front of her.
+var thula = Stage.Spawn(survivor.bodyPrefab, TeamIndex.Player, Vector3.zero, Vector3.forward, player: true);
+var commando = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoBody.prefab").WaitForCompletion();
+var enemy = Stage.Spawn(commando, TeamIndex.Monster, new Vector3(0, 0, 5), -Vector3.forward);
+enemy.baseMaxHealth = 2000f;
+enemy.RecalculateStats();
+enemy.healthComponent.health = enemy.maxHealth;
+var braid = thula.skillLocator;
+foreach (var (skill, steps) in new[] { (braid.primary, 40), (braid.primary, 200), (braid.secondary, 200), (braid.utility, 100), (braid.special, 200) })
+{
+    Console.WriteLine($"-- {Language.GetString(skill.skillDef.skillNameToken)}");
+    skill.ExecuteIfReady();
+    Scene.Step(steps);
+}
+Console.WriteLine($"{enemy.name}: health {enemy.healthComponent.health:F2}/{enemy.healthComponent.fullHealth:F2}, move speed {enemy.moveSpeed:F2}");

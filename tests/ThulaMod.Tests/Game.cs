@@ -21,7 +21,7 @@ namespace ThulaMod.Tests
             RoR2Application.Load();
         });
 
-        public static SurvivorDef Thula => ContentManager.survivorDefs.First(s => s.name == "Thula");
+        public static readonly SurvivorDef Thula = ContentManager.survivorDefs.First(s => s.name == "Thula");
 
         public static string Capture(Action run)
         {
