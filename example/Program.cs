@@ -1,9 +1,11 @@
 // The host's part: BepInEx loads the plug-in, the game loads, and the registered survivor is shown.
+using System;
 using Console = System.Console;
 using System.Linq;
 using RoR2;
 using ThulaMod;
 using UnityEngine;
+using RoR2.SurvivorMannequins;
 using UnityEngine.AddressableAssets;
 
 new GameObject("BepInEx_Manager").AddComponent<ThulaPlugin>();
@@ -31,3 +33,26 @@ foreach (var (skill, steps) in new[] { (braid.primary, 40), (braid.primary, 200)
     Scene.Step(steps);
 }
 Console.WriteLine($"{enemy.name}: health {enemy.healthComponent.health:F2}/{enemy.healthComponent.fullHealth:F2}, move speed {enemy.moveSpeed:F2}");
+
+// Looks: Thula in War Armor with Color Variant 1, and the character-select mannequin in her
+// default outfit with Color Variant 2.
+var palette = Array.FindIndex(survivor.bodyPrefab.GetComponents<GenericSkill>(), s => s.skillName == "ThulaPalette");
+var bodyIndex = BodyCatalog.FindBodyIndex("ThulaBody");
+var loadout = new Loadout();
+loadout.bodyLoadoutManager.SetSkinIndex(bodyIndex, 1);
+loadout.bodyLoadoutManager.SetSkillVariant(bodyIndex, palette, 1);
+var armored = Stage.Spawn(survivor.bodyPrefab, TeamIndex.Player, new Vector3(10, 0, 0), Vector3.forward, loadout);
+Scene.Step();
+Wearing(armored.modelLocator.modelTransform.gameObject);
+
+loadout.bodyLoadoutManager.SetSkinIndex(bodyIndex, 0);
+loadout.bodyLoadoutManager.SetSkillVariant(bodyIndex, palette, 2);
+var mannequin = new GameObject("MannequinSlot").AddComponent<SurvivorMannequinSlotController>();
+mannequin.Show(survivor, loadout);
+Wearing(mannequin.gameObject);
+
+static void Wearing(GameObject model)
+{
+    foreach (var r in model.GetComponentsInChildren<SkinnedMeshRenderer>())
+        Console.WriteLine($"  {r.name} wears {r.sharedMaterial.name}");
+}

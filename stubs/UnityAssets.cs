@@ -1,6 +1,6 @@
 // Stand-in for Unity's asset loading (AssetBundle, Addressables) and networking (UnityEngine.Networking).
 // The bundle is a folder. Each asset is a file under it, named by its lower-cased path:
-// .png is a Texture2D (its size read from the header), .mat a Material, .controller a
+// .png is a Texture2D (its size read from the header), .mat a Material named by the file's text, .controller a
 // RuntimeAnimatorController, .prefab a GameObject, anything else a TextAsset.
 // A .prefab is plain text, one GameObject per line, indented two spaces per level under its parent:
 //   <name> [<x> <y> <z>] [renderer <material path>]
@@ -28,7 +28,7 @@ namespace UnityEngine
             {
                 string file = Path.Combine(root, name);
                 loaded[name] = asset = File.Exists(file) ? Read(file) : null;
-                if (asset) asset.name = Path.GetFileNameWithoutExtension(file);
+                if (asset && string.IsNullOrEmpty(asset.name)) asset.name = Path.GetFileNameWithoutExtension(file);
             }
             return asset as T;
         }
@@ -41,7 +41,7 @@ namespace UnityEngine
                     var t = new Texture2D(2, 2, TextureFormat.RGBA32, false);
                     t.LoadImage(File.ReadAllBytes(file));
                     return t;
-                case ".mat": return new Material();
+                case ".mat": return new Material { name = File.ReadAllText(file).Trim() };
                 case ".controller": return new RuntimeAnimatorController();
                 case ".prefab": return Scene.Assets(() => Prefab(file));
                 default: return new TextAsset { text = File.ReadAllText(file) };

@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using RoR2;
 using ThulaMod;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 using Xunit;
 
 // The game is one world per process, so the tests take turns in it.
@@ -42,6 +44,38 @@ namespace ThulaMod.Tests
             prepare(dir);
             var plugin = Assembly.LoadFile(dll).GetType(typeof(ThulaPlugin).FullName);
             return Capture(() => new GameObject("BepInEx_Manager").AddComponent(plugin));
+        }
+    }
+
+    /// <summary>A test's bodies in the running stage, destroyed when it ends.</summary>
+    public abstract class Arena : IDisposable
+    {
+        readonly List<CharacterBody> spawned = new();
+
+        /// <summary>Thula as the local player at the origin, facing +z.</summary>
+        protected CharacterBody Thula(Loadout loadout = null) =>
+            Spawn(Game.Thula.bodyPrefab, TeamIndex.Player, Vector3.zero, loadout, player: true);
+
+        protected CharacterBody Enemy(float x, float z, bool boss = false, float health = 110f)
+        {
+            var e = Spawn(Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoBody.prefab").WaitForCompletion(),
+                TeamIndex.Monster, new Vector3(x, 0, z), boss: boss);
+            e.baseMaxHealth = health;
+            e.RecalculateStats();
+            e.healthComponent.health = health;
+            return e;
+        }
+
+        CharacterBody Spawn(GameObject prefab, TeamIndex team, Vector3 at, Loadout loadout = null, bool boss = false, bool player = false)
+        {
+            var body = Stage.Spawn(prefab, team, at, Vector3.forward, loadout, boss, player);
+            spawned.Add(body);
+            return body;
+        }
+
+        public void Dispose()
+        {
+            foreach (var b in spawned) UnityEngine.Object.Destroy(b.gameObject);
         }
     }
 }

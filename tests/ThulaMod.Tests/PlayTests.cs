@@ -1,49 +1,23 @@
-using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using RoR2;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
 using Xunit;
 
 namespace ThulaMod.Tests
 {
     /// <summary>Thula as the local player at the origin, facing +z, with enemies spawned around her.</summary>
-    public class PlayTests : IDisposable
+    public class PlayTests : Arena
     {
-        readonly List<CharacterBody> spawned = new();
         readonly CharacterBody thula;
 
         public PlayTests()
         {
-            thula = Spawn(Game.Thula.bodyPrefab, TeamIndex.Player, Vector3.zero, player: true);
+            thula = Thula();
             // No crits, so every hit deals its coefficient.
             thula.baseCrit = 0f;
             thula.RecalculateStats();
-        }
-
-        CharacterBody Spawn(GameObject prefab, TeamIndex team, Vector3 at, bool boss = false, bool player = false)
-        {
-            var body = Stage.Spawn(prefab, team, at, Vector3.forward, boss: boss, player: player);
-            spawned.Add(body);
-            return body;
-        }
-
-        CharacterBody Enemy(float x, float z, bool boss = false, float health = 110f)
-        {
-            var e = Spawn(Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Commando/CommandoBody.prefab").WaitForCompletion(),
-                TeamIndex.Monster, new Vector3(x, 0, z), boss);
-            e.baseMaxHealth = health;
-            e.RecalculateStats();
-            e.healthComponent.health = health;
-            return e;
-        }
-
-        public void Dispose()
-        {
-            foreach (var b in spawned) UnityEngine.Object.Destroy(b.gameObject);
         }
 
         static float Lost(CharacterBody b) => b.healthComponent.fullHealth - b.healthComponent.health;
