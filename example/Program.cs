@@ -1,12 +1,15 @@
-// The host's part: BepInEx loads the plug-in, the game loads, and the registered survivor is shown.
+// The host's part: BepInEx loads the plug-in, the game loads, and a player plays Thula: her skills,
+// a kill, her skins and colours, and the character-select mannequin. The stand-ins print what
+// the game would show or play; a "winmm:" line is a clip reaching the audio device (each blank
+// clip has its own length, so the byte count tells which one).
 using System;
-using Console = System.Console;
 using System.Linq;
 using RoR2;
+using RoR2.SurvivorMannequins;
 using ThulaMod;
 using UnityEngine;
-using RoR2.SurvivorMannequins;
 using UnityEngine.AddressableAssets;
+using Console = System.Console;
 
 new GameObject("BepInEx_Manager").AddComponent<ThulaPlugin>();
 RoR2Application.Load();
@@ -17,6 +20,9 @@ Console.WriteLine($"Survivor {Language.GetString(survivor.displayNameToken)}, bo
 Console.WriteLine($"  passive: {Language.GetString(skills.passiveSkill.skillNameToken)}");
 foreach (var slot in new[] { skills.primary, skills.secondary, skills.utility, skills.special })
     Console.WriteLine($"  skill: {Language.GetString(slot.skillFamily.variants[0].skillDef.skillNameToken)}");
+
+// Seeded, so that each run plays the same.
+UnityEngine.Random.InitState(3);
 
 // In play: Thula as the local player, a commando of the monster team 5 m in front of her.
 var thula = Stage.Spawn(survivor.bodyPrefab, TeamIndex.Player, Vector3.zero, Vector3.forward, player: true);
@@ -33,6 +39,15 @@ foreach (var (skill, steps) in new[] { (braid.primary, 40), (braid.primary, 200)
     Scene.Step(steps);
 }
 Console.WriteLine($"{enemy.name}: health {enemy.healthComponent.health:F2}/{enemy.healthComponent.fullHealth:F2}, move speed {enemy.moveSpeed:F2}");
+
+// A kill: the whip finishes a commando with 10 health left, and the kill signal plays a kill line
+// (three kills in ten do, and with this seed this one does).
+UnityEngine.Object.Destroy(enemy.gameObject);
+var weak = Stage.Spawn(commando, TeamIndex.Monster, new Vector3(0, 0, 5), -Vector3.forward);
+weak.healthComponent.health = 10f;
+Console.WriteLine("-- Braid Whip");
+braid.primary.ExecuteIfReady();
+Scene.Step(100);
 
 // Looks: Thula in War Armor with Color Variant 1, and the character-select mannequin in her
 // default outfit with Color Variant 2.

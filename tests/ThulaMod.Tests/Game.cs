@@ -45,6 +45,17 @@ namespace ThulaMod.Tests
             var plugin = Assembly.LoadFile(dll).GetType(typeof(ThulaPlugin).FullName);
             return Capture(() => new GameObject("BepInEx_Manager").AddComponent(plugin));
         }
+
+        public static void CopyBundle(string dir)
+        {
+            var source = Path.GetDirectoryName(typeof(ThulaPlugin).Assembly.Location);
+            foreach (var file in Directory.GetFiles(Path.Combine(source, "thula"), "*", SearchOption.AllDirectories))
+            {
+                var copy = Path.Combine(dir, Path.GetRelativePath(source, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+        }
     }
 
     /// <summary>A test's bodies in the running stage, destroyed when it ends.</summary>

@@ -42,13 +42,7 @@ namespace ThulaMod.Tests
         {
             var log = Game.LoadCopy(dir =>
             {
-                var source = Path.GetDirectoryName(typeof(ThulaPlugin).Assembly.Location);
-                foreach (var file in Directory.GetFiles(Path.Combine(source, "thula"), "*", SearchOption.AllDirectories))
-                {
-                    var copy = Path.Combine(dir, Path.GetRelativePath(source, file));
-                    Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                    File.Copy(file, copy);
-                }
+                Game.CopyBundle(dir);
                 var manifest = Path.Combine(dir, "thula/assets/thula/skins.json");
                 File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("\"specials\": [",
                     "\"specials\": [ { \"id\": \"gala_3\", \"outfit\": \"Armor\", \"group\": \"Gala\" },"));
