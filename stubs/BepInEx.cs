@@ -8,24 +8,19 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { DependencyGUID = guid; Flags = flags; }
+        public enum DependencyFlags { HardDependency = 1 }
+        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public BepInPlugin(string guid, string name, string version) => Name = name;
     }
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         /// <summary>The path of the plug-in's dll.</summary>
         public string Location { get; internal set; }
     }
@@ -37,9 +32,8 @@ namespace BepInEx
 
         protected BaseUnityPlugin()
         {
-            var meta = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
-            Logger = new Logging.ManualLogSource(meta.Name);
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
+            Logger = new Logging.ManualLogSource(GetType().GetCustomAttribute<BepInPlugin>().Name);
         }
     }
 }
@@ -48,9 +42,9 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) => SourceName = sourceName;
-        void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
+        readonly string source;
+        public ManualLogSource(string sourceName) => source = sourceName;
+        void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{source,10}] {data}");
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
