@@ -23,6 +23,9 @@ namespace ThulaMod.Tests
             RoR2Application.Load();
         });
 
+        /// <summary>The folder that holds the plug-in's dll, its bundle and its audio.</summary>
+        public static readonly string PluginDir = Path.GetDirectoryName(typeof(ThulaPlugin).Assembly.Location);
+
         public static readonly SurvivorDef Thula = ContentManager.survivorDefs.First(s => s.name == "Thula");
 
         public static string Capture(Action run)
@@ -48,10 +51,9 @@ namespace ThulaMod.Tests
 
         public static void CopyBundle(string dir)
         {
-            var source = Path.GetDirectoryName(typeof(ThulaPlugin).Assembly.Location);
-            foreach (var file in Directory.GetFiles(Path.Combine(source, "thula"), "*", SearchOption.AllDirectories))
+            foreach (var file in Directory.GetFiles(Path.Combine(PluginDir, "thula"), "*", SearchOption.AllDirectories))
             {
-                var copy = Path.Combine(dir, Path.GetRelativePath(source, file));
+                var copy = Path.Combine(dir, Path.GetRelativePath(PluginDir, file));
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(file, copy);
             }

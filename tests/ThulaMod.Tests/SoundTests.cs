@@ -54,7 +54,7 @@ namespace ThulaMod.Tests
 
         /// <summary>The byte count of a group's blank clip, which tells its plays apart.</summary>
         static int Clip(string group) =>
-            (int)new FileInfo(Path.Combine(Path.GetDirectoryName(typeof(ThulaPlugin).Assembly.Location), "audio", $"thula_{group}_01.wav")).Length - 44;
+            (int)new FileInfo(Path.Combine(Game.PluginDir, "audio", $"thula_{group}_01.wav")).Length - 44;
 
         static GameObject Source(float z) => new GameObject("Source") { transform = { position = new Vector3(0, 1, z) } };
 
