@@ -446,9 +446,10 @@ namespace Viltrumite
                 orig(self);
                 var instance = mannequinField.GetValue(self) as Transform;
                 var loadout = loadoutField.GetValue(self) as Loadout;
-                // Also skips other survivors' mannequins, because GetComponentInChildren finds no
-                // FighterPalette on them.
-                if (!instance || loadout == null || Index == BodyIndex.None || PaletteSlot < 0)
+                // Skips other survivors' mannequins: each is a clone of its own survivor's display
+                // prefab, named after it.
+                if (!instance || loadout == null || Index == BodyIndex.None || PaletteSlot < 0
+                    || !instance.name.StartsWith(Name + "Display"))
                     return;
                 var pal = instance.GetComponentInChildren<FighterPalette>();
                 if (pal)

@@ -22,16 +22,17 @@ namespace Viltrumite
             if (ml && ml.modelTransform) feet = ml.modelTransform.GetComponent<FootstepHandler>();
         }
 
-        /// A kill line now and then, at most once every eight seconds.
-        static float killCd;
+        /// A kill line now and then, at most once every eight seconds. Holds the fixed time at
+        /// which the next one may play, shared by all bodies.
+        static float killCdEnd;
 
         public static void OnKill()
         {
             // Plays on roughly 30% of kills.
-            if (killCd > 0 || Random.value > .3f) return;
+            if (Time.fixedTime < killCdEnd || Random.value > .3f) return;
             Fighter.I.Vo(RoR2.LocalUserManager.GetFirstLocalUser()?.cachedBody
                 ? RoR2.LocalUserManager.GetFirstLocalUser().cachedBody.gameObject : null, "vo_kill");
-            killCd = 8;
+            killCdEnd = Time.fixedTime + 8;
         }
         /// <summary>
         /// -1 means no reading yet, so the first tick cannot trigger a pain line.
@@ -45,7 +46,6 @@ namespace Viltrumite
             // In bare FixedUpdate, so the clocks need step scaling themselves.
             float dt = Time.fixedDeltaTime;
             painCd -= dt;
-            killCd -= dt;
             var motor = body.characterMotor;
             if (motor)
             {

@@ -16,7 +16,7 @@ namespace RoR2
     public enum BuffIndex { None = -1 }
     public enum TeamIndex { None = -1, Neutral, Player, Monster, Count }
     public enum InterruptPriority { Any, Skill, PrioritySkill, Death }
-    public enum DamageColorIndex { Default, Heal }
+    public enum DamageColorIndex { Default, Heal, Bleed }
     [Flags] public enum DamageType : uint { Generic = 0, DoT = 1 << 1 }
     public enum DamageTypeExtended { Generic }
     public enum DamageSource { NoneSpecified, Primary, Secondary, Utility, Special }

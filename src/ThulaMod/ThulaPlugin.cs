@@ -154,7 +154,7 @@ namespace ThulaMod
                         attacker = attacker, inflictor = attacker,
                         damage = attackerDamage * 0.15f * 0.5f * stacks,   // 15%/s/stack over the 0.5s tick
                         procCoefficient = 0f, position = body.corePosition,
-                        damageColorIndex = DamageColorIndex.Heal,
+                        damageColorIndex = DamageColorIndex.Bleed,
                         damageType = new DamageTypeCombo(DamageType.DoT, DamageTypeExtended.Generic, DamageSource.NoneSpecified),
                     });
                 }

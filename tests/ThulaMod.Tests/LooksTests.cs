@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using RoR2;
 using RoR2.SurvivorMannequins;
 using UnityEngine;
@@ -74,6 +75,13 @@ namespace ThulaMod.Tests
             slot.Show(Game.Thula, Choose(Default, 2));
             Assert.Same(Bundled("skins/base_3/matBody.mat"), Part(slot, "Body").sharedMaterial);
             Assert.Same(Bundled("materials/hair.mat"), Part(slot, "Hair").sharedMaterial);
+
+            // A second fighter, with the next body in the catalog and hooked as Init hooks it,
+            // leaves Thula's mannequin alone.
+            var other = new Fighter { Name = "Other", Index = Fighter.I.Index + 1, PaletteSlot = Fighter.I.PaletteSlot };
+            typeof(Fighter).GetMethod("HookMannequin", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(other, null);
+            slot.Show(Game.Thula, Choose(Default, 2));
+            Assert.Same(Bundled("skins/base_3/matBody.mat"), Part(slot, "Body").sharedMaterial);
             Object.Destroy(slot.gameObject);
         }
 
