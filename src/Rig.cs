@@ -15,7 +15,7 @@ namespace Viltrumite
         /// Copies the commando's ChildLocator entries onto this model, each anchored on the
         /// matching bone.
         /// </summary>
-        public static void BorrowCommandoRig(Transform omni, Transform commando)
+        public static void BorrowCommandoRig(Transform model, Transform commando)
         {
             var cl = commando.GetComponent<ChildLocator>();
             // The pairs sit in a non-public field, read here and written into this model's locator
@@ -24,18 +24,18 @@ namespace Viltrumite
                 System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
             var pairs = (ChildLocator.NameTransformPair[])f.GetValue(cl);
 
-            var om = new Dictionary<string, Transform>();
+            var bones = new Dictionary<string, Transform>();
             // The first transform found with a given name wins, and later duplicates are ignored.
             // Inactive children and the root itself are included.
-            foreach (var t in omni.GetComponentsInChildren<Transform>(true))
-                if (!om.ContainsKey(t.name)) om[t.name] = t;
+            foreach (var t in model.GetComponentsInChildren<Transform>(true))
+                if (!bones.ContainsKey(t.name)) bones[t.name] = t;
 
             // Ratio of head heights between the two models; 1.2 when either head is missing.
             Transform ch = cl.FindChild("Head");
             // For example, a head 1.8 above this root against 1.5 on the commando gives 1.2. The
             // 0.01 floor avoids dividing by zero or by a tiny height.
-            float scale = ch && om.TryGetValue("head", out Transform oh)
-                ? omni.InverseTransformPoint(oh.position).y / Mathf.Max(0.01f, commando.InverseTransformPoint(ch.position).y)
+            float scale = ch && bones.TryGetValue("head", out Transform head)
+                ? model.InverseTransformPoint(head.position).y / Mathf.Max(0.01f, commando.InverseTransformPoint(ch.position).y)
                 : 1.2f;
 
             var list = new List<ChildLocator.NameTransformPair>();
@@ -45,25 +45,25 @@ namespace Viltrumite
                 if (!p.transform) continue;
                 string bone = Bone(p.name);
                 // An unmapped name, or a bone this model lacks, anchors on the root.
-                Transform parent = bone != null && om.TryGetValue(bone, out Transform t) ? t : omni;
+                Transform parent = bone != null && bones.TryGetValue(bone, out Transform t) ? t : model;
                 var anchor = new GameObject("anchor_" + p.name).transform;
                 anchor.SetParent(parent, false);
                 // The anchor sits on the bone's origin, not at the commando child's offset.
                 anchor.localPosition = Vector3.zero;
                 // Keep the commando's rotation relative to the body root.
-                anchor.rotation = omni.rotation * (Quaternion.Inverse(commando.rotation) * p.transform.rotation);
+                anchor.rotation = model.rotation * (Quaternion.Inverse(commando.rotation) * p.transform.rotation);
                 // Same world scale as the commando's child, times the head height ratio.
-                float world = omni.lossyScale.x * (p.transform.lossyScale.x / commando.lossyScale.x) * scale;
+                float world = model.lossyScale.x * (p.transform.lossyScale.x / commando.lossyScale.x) * scale;
                 // Dividing by the parent's world scale makes the anchor's world scale come out as
                 // computed. For example, world 1.2 under a parent of 0.01 gives local 120.
                 anchor.localScale = Vector3.one * (world / Mathf.Max(0.00001f, parent.lossyScale.x));
                 list.Add(new ChildLocator.NameTransformPair { name = p.name, transform = anchor });
             }
 
-            var omlc = omni.GetComponent<ChildLocator>();
-            if (!omlc) omlc = omni.gameObject.AddComponent<ChildLocator>();
+            var locator = model.GetComponent<ChildLocator>();
+            if (!locator) locator = model.gameObject.AddComponent<ChildLocator>();
             // Replaces any pairs an existing locator already had.
-            f.SetValue(omlc, list.ToArray());
+            f.SetValue(locator, list.ToArray());
         }
 
         /// The bone of this model that a commando child name maps to; null for the root.
