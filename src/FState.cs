@@ -60,7 +60,7 @@ namespace Viltrumite
         /// On the server, hits everything in a sphere that friendly fire rules allow,
         /// each body once, and pushes it. Returns the bodies that were hit.
         protected List<HealthComponent> Area(Vector3 c, float r, float coef, DamageSource src,
-            float push = 400f, DamageType type = 0, Mult mult = null,
+            float push = 400f, DamageType type = DamageType.Generic, Mult mult = null,
             HashSet<HealthComponent> once = null, Force force = null)
         {
             var hit = new List<HealthComponent>();
@@ -92,7 +92,7 @@ namespace Viltrumite
                     damage = damageStat * coef * (mult != null ? mult(hc) : 1f),
                     position = hb.transform.position,
                     force = force != null ? force(hb) : dir.normalized * push,
-                    damageType = new DamageTypeCombo((DamageTypeCombo)type, 0, src)
+                    damageType = new DamageTypeCombo(type, DamageTypeExtended.Generic, src)
                 };
                 hc.TakeDamage(di);
                 // Lets on-hit item effects run for area hits as well.

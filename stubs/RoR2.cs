@@ -31,9 +31,6 @@ namespace RoR2
         {
             damageType = type; damageTypeExtended = extended; damageSource = source;
         }
-
-        public static implicit operator DamageTypeCombo(DamageType type) => new(type, 0, 0);
-        public static implicit operator DamageType(DamageTypeCombo combo) => combo.damageType;
     }
 
     public class DamageInfo

@@ -84,7 +84,7 @@ namespace ThulaMod
                 orig(self);
                 if (!self) return;
                 float m = 1f;
-                if (self.GetBuffCount(Razor) >= 5) m *= 0.9f;
+                if (self.GetBuffCount(Razor) >= RazorWound.Max) m *= 0.9f;
                 if (self.HasBuff(Slow)) m *= 0.6f;
                 if (self.HasBuff(Root)) m = 0f;
                 // Bodies with none of the three effects are left untouched.
@@ -333,7 +333,7 @@ namespace ThulaMod
                 // Push 0 means no knockback. The doubling reads stacks before this hit's wound is
                 // added, so an enemy at 4 stacks takes normal damage.
                 foreach (var hc in Area(characterBody.corePosition, Radius, 1.5f, DamageSource.Utility, 0f, DamageType.Generic,
-                    h => ThulaPlugin.Stacks(h) >= 5 ? 2f : 1f))
+                    h => ThulaPlugin.Stacks(h) >= RazorWound.Max ? 2f : 1f))
                 {
                     RazorWound.Apply(hc, gameObject, 1);
                     // Bosses get Slow (×0.6) instead of Root (speed 0), each for 1.5s.
@@ -376,7 +376,7 @@ namespace ThulaMod
                 next += Gap;
                 bool last = strikes == 6;
                 Braid(characterBody.corePosition, Radius, 2.5f, DamageSource.Special, 1,
-                    push: last ? 1500f : 200f, mult: last ? hc => ThulaPlugin.Stacks(hc) >= 5 ? 1.5f : 1f : null);
+                    push: last ? 1500f : 200f, mult: last ? hc => ThulaPlugin.Stacks(hc) >= RazorWound.Max ? 1.5f : 1f : null);
                 Util.PlaySound("Play_merc_m1_hard_swing", gameObject);
                 Sfx(last ? "sfx_whirl_end" : "sfx_whirl", 0.85f);
                 if (last) Vo("vo_whirl_end");
