@@ -76,7 +76,7 @@ namespace Viltrumite
                 if (!hc || hc == healthComponent || !hc.alive || hit.Contains(hc)) continue;
                 // A set passed in across calls keeps each body to one hit over all of them.
                 if (once != null && once.Contains(hc)) continue;
-                if (!RoR2.FriendlyFireManager.ShouldDirectHitProceed(hc, teamComponent.teamIndex)) continue;
+                if (!FriendlyFireManager.ShouldDirectHitProceed(hc, teamComponent.teamIndex)) continue;
                 hit.Add(hc);
                 once?.Add(hc);
                 // Flattened to the horizontal. A victim straight above or below gives a zero

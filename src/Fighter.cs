@@ -60,7 +60,7 @@ namespace Viltrumite
 
         public static GameObject HitEffect, Shockwave;
         public static BuffDef KillSignal;
-        public static readonly List<System.ValueTuple<BuffDef, System.Action<CharacterBody>>> Signals = new();
+        public static readonly List<(BuffDef, System.Action<CharacterBody>)> Signals = new();
 
         /// <summary>
         /// Index 0 is empty so that a special numbered 1 gets no numeral. Numbers above 4 show as "
@@ -279,7 +279,7 @@ namespace Viltrumite
                 x.gameObject.SetActive(OutfitOf(x.name) == "Base");
             // The body's model builds Skins first. The display model reuses them, so each skin's
             // rootObject is the body model.
-            if (Skins == null)   // the display model reuses the skins built for the body
+            if (Skins == null)
                 BuildSkins(model, cm.baseRendererInfos);
             model.AddComponent<FighterPalette>();
             var anim = model.GetComponent<Animator>();

@@ -30,8 +30,8 @@ namespace Viltrumite
         {
             // Plays on roughly 30% of kills.
             if (Time.fixedTime < killCdEnd || Random.value > .3f) return;
-            Fighter.I.Vo(RoR2.LocalUserManager.GetFirstLocalUser()?.cachedBody
-                ? RoR2.LocalUserManager.GetFirstLocalUser().cachedBody.gameObject : null, "vo_kill");
+            Fighter.I.Vo(LocalUserManager.GetFirstLocalUser()?.cachedBody
+                ? LocalUserManager.GetFirstLocalUser().cachedBody.gameObject : null, "vo_kill");
             killCdEnd = Time.fixedTime + 8;
         }
         /// <summary>

@@ -51,10 +51,10 @@ namespace Viltrumite
         /// A missing key or a non-array gives an empty sequence. Entries that are not objects are
         /// skipped.
         /// </summary>
-        static System.Collections.Generic.IEnumerable<Dictionary<string, object>> L(Dictionary<string, object> d, string k)
+        static IEnumerable<Dictionary<string, object>> L(Dictionary<string, object> d, string k)
             => d.TryGetValue(k, out var v) && v is List<object> l
                 ? l.OfType<Dictionary<string, object>>()
-                : System.Linq.Enumerable.Empty<Dictionary<string, object>>();
+                : Enumerable.Empty<Dictionary<string, object>>();
 
         static void Ws(string s, ref int i)
         {

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using R2API;
 using RoR2;
@@ -173,8 +175,8 @@ namespace ThulaMod
     public abstract class BraidState : FState
     {
         /// <summary>Area hit that also stacks Razor Wounds; returns the targets hit.</summary>
-        protected System.Collections.Generic.List<HealthComponent> Braid(Vector3 c, float r, float coef, DamageSource src, int wounds,
-            float push = 300f, Mult mult = null, System.Collections.Generic.HashSet<HealthComponent> once = null, Force force = null)
+        protected List<HealthComponent> Braid(Vector3 c, float r, float coef, DamageSource src, int wounds,
+            float push = 300f, Mult mult = null, HashSet<HealthComponent> once = null, Force force = null)
         {
             // Wounds are added only after Area returns, so any mult sees the stack count from
             // before this hit.
@@ -201,7 +203,7 @@ namespace ThulaMod
             PlayFull("Primary" + (step + 1), duration);
             Util.PlaySound("Play_merc_m1_hard_swing", gameObject);
             Sfx("sfx_whip");
-            if (UnityEngine.Random.value < 0.3f) Vo(step == 0 ? "vo_light" : "vo_med");
+            if (Random.value < 0.3f) Vo(step == 0 ? "vo_light" : "vo_med");
         }
 
         public override void FixedUpdate()
@@ -261,16 +263,16 @@ namespace ThulaMod
                     var ray = GetAimRay();
                     // An 8° cone, 25 m, line of sight and nearest first. FirstOrDefault takes the
                     // closest target, or none.
-                    var search = new RoR2.BullseyeSearch
+                    var search = new BullseyeSearch
                     {
                         viewer = characterBody, searchOrigin = ray.origin, searchDirection = ray.direction,
                         maxDistanceFilter = Range, maxAngleFilter = 8f,
                         teamMaskFilter = TeamMask.GetEnemyTeams(GetTeam()), filterByLoS = true,
-                        sortMode = RoR2.BullseyeSearch.SortMode.Distance,
+                        sortMode = BullseyeSearch.SortMode.Distance,
                     };
                     search.RefreshCandidates();
                     search.FilterOutGameObject(gameObject);
-                    var target = System.Linq.Enumerable.FirstOrDefault(search.GetResults());
+                    var target = search.GetResults().FirstOrDefault();
                     var hc = target ? target.healthComponent : null;
                     if (hc)
                     {
