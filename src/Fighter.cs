@@ -63,8 +63,8 @@ namespace Viltrumite
         public static readonly List<(BuffDef, System.Action<CharacterBody>)> Signals = new();
 
         /// <summary>
-        /// Index 0 is empty so that a special numbered 1 gets no numeral. Numbers above 4 show as "
-        /// IV".
+        /// Index 0 is empty so that a special numbered 1 gets no numeral. Numbers above 4 show as
+        /// " IV".
         /// </summary>
         private static readonly string[] Roman = { "", " II", " III", " IV" };
 
