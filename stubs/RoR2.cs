@@ -477,7 +477,7 @@ namespace RoR2
         [SerializeField] SkillFamily _skillFamily = null;
         public SkillFamily skillFamily => _skillFamily;
         public SkillDef skillDef { get; private set; }
-        public int stock { get; private set; }
+        int stock;
         float recharge;
         int step;
 
